@@ -215,12 +215,11 @@ namespace PawnMastery
                 rw -= ResetBtnW;
                 resetRect = new Rect(rw, rx, ResetBtnW, ResetBtnH);
                 // Reset needs at least one spent point and enough silver in storage; otherwise the
-                // button is tinted grey and clicks are ignored.
+                // button is tinted grey.
                 canReset = spent > 0 && cost <= CountAvailableSilver();
                 GUI.color = canReset ? Color.white : new Color(0.5f, 0.5f, 0.5f);
-                // Short-circuit order means the button is still drawn and clickable when disabled,
-                // but TryResetPerks only runs when canReset holds.
-                if (Widgets.ButtonText(resetRect, "PM_ResetPerks".Translate()) && canReset)
+                // A grey button stays clickable, and TryResetPerks tells the player why it refuses.
+                if (Widgets.ButtonText(resetRect, "PM_ResetPerks".Translate()))
                     TryResetPerks(comp, spent, cost);
                 GUI.color = Color.white;
                 TooltipHandler.TipRegion(resetRect,
@@ -767,8 +766,7 @@ namespace PawnMastery
         private void TryResetPerks(GameComponent_PerkSystem comp, int spent, int cost)
         {
             // Recount at the time of the press — the player may have moved silver since
-            // DoWindowContents last ran, so the outer `cost <= CountAvailableSilver()` guard
-            // is not reliable enough on its own.
+            // DoWindowContents chose the button's tint.
             int available = CountAvailableSilver();
             // Returns with a rejection message before opening any dialog when no points are spent.
             if (spent <= 0)
