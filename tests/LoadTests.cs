@@ -14,6 +14,10 @@ public class LoadTests : GameTest
     {
         Assert.NotNull(Harmony.GetPatchInfo(AccessTools.Method(typeof(SkillRecord), nameof(SkillRecord.Learn))));
         Assert.Equal(7, Harmony.GetAllPatchedMethods().Count());
+        game.FinalizeInit();
+        Thing wall = ThingMaker.MakeThing(Thing("Wall"));
+        wall.TryGetComp<Comp_BuilderPerkHP>().bonusMaxHP = 10;
+        Assert.Equal(310, wall.MaxHitPoints);
         Assert.Same(typeof(PerkDef), GenTypes.GetTypeInAnyAssembly("PerkDef"));
         Assert.Same(typeof(PerkDef), GenTypes.GetTypeInAnyAssembly("PawnMastery.PerkDef"));
         Assert.Matches(@"\[PawnMastery\] Injected \d+ types into GenTypes lookup\.", LoadLog);
