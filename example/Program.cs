@@ -16,12 +16,13 @@ LoadedModManager.LoadMod(root);
 SkillDef construction = DefDatabase<SkillDef>.GetNamed("Construction");
 SkillDef melee = DefDatabase<SkillDef>.GetNamed("Melee");
 ThingDef Def(string defName) => DefDatabase<ThingDef>.GetNamed(defName);
-Thing Spawn(string defName, int count, IntVec3 at, Map map)
+Thing Make(string defName, int count)
 {
     Thing thing = ThingMaker.MakeThing(Def(defName));
     thing.stackCount = count;
-    return GenSpawn.Spawn(thing, at, map);
+    return thing;
 }
+Thing Spawn(string defName, int count, IntVec3 at, Map map) => GenSpawn.Spawn(Make(defName, count), at, map);
 Pawn Colonist(string name, Map map, int constructionLevel, int meleeLevel, Passion passion)
 {
     Pawn pawn = (Pawn)Spawn("Human", 1, new IntVec3(1, 0, 1), map);
@@ -125,9 +126,7 @@ Console.WriteLine("Bo builds: " + string.Join(", ", Enumerable.Range(0, 6).Selec
 
 Console.WriteLine("\n12. Frame completion");
 Frame frame = (Frame)Spawn("Frame_Wall", 1, new IntVec3(5, 0, 5), home);
-Thing steel = ThingMaker.MakeThing(Def("Steel"));
-steel.stackCount = 8;
-frame.resourceContainer.Add(steel);
+frame.resourceContainer.Add(Make("Steel", 8));
 frame.CompleteConstruction(ada);
 Thing wall = home.listerThings.ThingsOfDef(Def("Wall")).Single();
 Console.WriteLine($"Ada's wall: {wall.HitPoints}/{wall.MaxHitPoints} HP, steel returned {home.resourceCounter.GetCount(Def("Steel"))}");

@@ -65,7 +65,6 @@ public class EffectTests : GameTest
     [Fact]
     public void WeaponBonusEntryFiltersByDefCapacityAndTag()
     {
-        game.FinalizeInit();
         ThingWithComps sword = (ThingWithComps)ThingMaker.MakeThing(Thing("MeleeWeapon_LongSword"));
         ThingWithComps club = (ThingWithComps)ThingMaker.MakeThing(Thing("MeleeWeapon_Club"));
         ThingWithComps steel = (ThingWithComps)ThingMaker.MakeThing(Thing("Steel"));
@@ -111,11 +110,7 @@ public class EffectTests : GameTest
     {
         Frame frame = (Frame)Spawn("Frame_Wall", 1, at, map);
         foreach ((string def, int count) in materials)
-        {
-            Thing material = ThingMaker.MakeThing(Thing(def));
-            material.stackCount = count;
-            frame.resourceContainer.Add(material);
-        }
+            frame.resourceContainer.Add(Make(def, count));
         return frame;
     }
 

@@ -1,7 +1,6 @@
 // Test helper: loads the mod folder once as the game does, and gives each test a new game with one map.
 using System;
 using System.IO;
-using PawnMastery;
 using RimWorld;
 using Verse;
 using Xunit;
@@ -64,10 +63,12 @@ public abstract class GameTest
             Assert.True(Perks.AcquirePerk(pawn, Perk(perk)));
     }
 
-    protected static Thing Spawn(string defName, int count, IntVec3 at, Map onMap)
+    protected static Thing Make(string defName, int count)
     {
         Thing thing = ThingMaker.MakeThing(Thing(defName));
         thing.stackCount = count;
-        return GenSpawn.Spawn(thing, at, onMap);
+        return thing;
     }
+
+    protected static Thing Spawn(string defName, int count, IntVec3 at, Map onMap) => GenSpawn.Spawn(Make(defName, count), at, onMap);
 }
