@@ -4,7 +4,8 @@
  * after loading. A pawn's first seeding gives points from its current skill levels and passions.
  * NotifySkillLevelReached then pays milestones as levels rise, AcquirePerk spends the points, and
  * the Get methods sum the effects of acquired perks. FinalizeInit injects the stat parts, the
- * inspector tab and the building HP comp into defs, then seeds colonists on maps and in caravans.
+ * inspector tab and the building HP comp into defs, then seeds colonists on maps and in caravans;
+ * the constructor already injects the HP comp, before a save's buildings are loaded.
  */
 using System;
 using System.Collections.Generic;
@@ -25,8 +26,13 @@ public class GameComponent_PerkSystem : GameComponent
 
     private Dictionary<int, PawnPerkData> _lookup = new Dictionary<int, PawnPerkData>();
 
+    /// <summary>
+    /// A game is made before its save is read, so building defs get the HP comp here, before the
+    /// loaded buildings create their comps and read their saved bonus.
+    /// </summary>
     public GameComponent_PerkSystem(Game game)
     {
+        InjectBuilderPerkHP();
     }
 
     /// <summary>

@@ -88,6 +88,7 @@ public class LoadTests : GameTest
         string file = Path.GetTempFileName();
 
         Scribe.SaveGame(file);
+        Thing("Wall").comps.RemoveAll(c => c is CompProperties_BuilderPerkHP); // as after a fresh launch
         Game loaded = Scribe.LoadGame(file);
 
         Pawn again = loaded.Maps[0].mapPawns.FreeColonists.Single();
