@@ -41,17 +41,17 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     private PawnPerkData GetOrCreate(int pawnID)
     {
-        if (!_lookup.TryGetValue(pawnID, out var value))
+        if (!_lookup.TryGetValue(pawnID, out var data))
         {
-            value = new PawnPerkData
+            data = new PawnPerkData
             {
                 pawnID = pawnID
             };
-            _pawnDataList.Add(value);
-            _lookup[pawnID] = value;
+            _pawnDataList.Add(data);
+            _lookup[pawnID] = data;
         }
 
-        return value;
+        return data;
     }
 
     /// <summary>
@@ -68,25 +68,25 @@ public class GameComponent_PerkSystem : GameComponent
             return;
         }
 
-        PawnPerkData orCreate = GetOrCreate(pawn.thingIDNumber);
+        PawnPerkData data = GetOrCreate(pawn.thingIDNumber);
         foreach (SkillRecord skill in pawn.skills.skills)
         {
             int level = skill.Level;
             if (level >= 1)
             {
                 string defName = skill.def.defName;
-                PerkPointTableDef perkPointTableDef = FindTable(skill.def);
+                PerkPointTableDef table = FindTable(skill.def);
                 // The level is recorded even for skills that have no table, so later milestone
                 // checks start from it.
-                orCreate.maxReachedLevels[defName] = level;
-                if (perkPointTableDef != null)
+                data.maxReachedLevels[defName] = level;
+                if (table != null)
                 {
-                    orCreate.perkPoints[defName] = perkPointTableDef.GetTotalPointsUpToLevel(level);
+                    data.perkPoints[defName] = table.GetTotalPointsUpToLevel(level);
                 }
             }
         }
 
-        ApplyPassionBonusIfNeeded(pawn, orCreate);
+        ApplyPassionBonusIfNeeded(pawn, data);
     }
 
     /// <summary>
@@ -107,8 +107,8 @@ public class GameComponent_PerkSystem : GameComponent
             if (passionBonus > 0)
             {
                 string defName = skill.def.defName;
-                data.perkPoints.TryGetValue(defName, out var value);
-                data.perkPoints[defName] = value + passionBonus;
+                data.perkPoints.TryGetValue(defName, out var points);
+                data.perkPoints[defName] = points + passionBonus;
             }
         }
 
@@ -135,12 +135,12 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     private static PerkPointTableDef FindTable(SkillDef skill)
     {
-        List<PerkPointTableDef> allDefsListForReading = DefDatabase<PerkPointTableDef>.AllDefsListForReading;
-        for (int i = 0; i < allDefsListForReading.Count; i++)
+        List<PerkPointTableDef> tables = DefDatabase<PerkPointTableDef>.AllDefsListForReading;
+        for (int i = 0; i < tables.Count; i++)
         {
-            if (allDefsListForReading[i].skill == skill)
+            if (tables[i].skill == skill)
             {
-                return allDefsListForReading[i];
+                return tables[i];
             }
         }
 
@@ -167,8 +167,8 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public void NotifySkillLevelReached(Pawn pawn, SkillDef skill, int newLevel)
     {
-        PerkPointTableDef perkPointTableDef = FindTable(skill);
-        if (perkPointTableDef == null)
+        PerkPointTableDef table = FindTable(skill);
+        if (table == null)
         {
             return;
         }
@@ -177,26 +177,26 @@ public class GameComponent_PerkSystem : GameComponent
         // and paid during seeding, so the comparison below returns instead of paying those levels
         // again.
         EnsureInitialized(pawn);
-        PawnPerkData orCreate = GetOrCreate(pawn.thingIDNumber);
+        PawnPerkData data = GetOrCreate(pawn.thingIDNumber);
         string defName = skill.defName;
-        orCreate.maxReachedLevels.TryGetValue(defName, out var value);
-        if (newLevel <= value)
+        data.maxReachedLevels.TryGetValue(defName, out var maxReached);
+        if (newLevel <= maxReached)
         {
             return;
         }
 
-        int num = 0;
-        for (int i = value + 1; i <= newLevel; i++)
+        int award = 0;
+        for (int i = maxReached + 1; i <= newLevel; i++)
         {
-            num += perkPointTableDef.GetPointsForLevel(i);
+            award += table.GetPointsForLevel(i);
         }
 
         // The new highest level is stored even when these levels carried no reward.
-        orCreate.maxReachedLevels[defName] = newLevel;
-        if (num > 0)
+        data.maxReachedLevels[defName] = newLevel;
+        if (award > 0)
         {
-            orCreate.perkPoints.TryGetValue(defName, out var value2);
-            orCreate.perkPoints[defName] = value2 + num;
+            data.perkPoints.TryGetValue(defName, out var points);
+            data.perkPoints[defName] = points + award;
             Messages.Message("PM_PerkPointAwarded".Translate(pawn.LabelShortCap, skill.LabelCap), pawn, MessageTypeDefOf.PositiveEvent);
         }
     }
@@ -208,13 +208,13 @@ public class GameComponent_PerkSystem : GameComponent
     public int GetPerkPoints(Pawn pawn, SkillDef skill)
     {
         EnsureInitialized(pawn);
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return 0;
         }
 
-        int value2;
-        return value.perkPoints.TryGetValue(skill.defName, out value2) ? value2 : 0;
+        int points;
+        return data.perkPoints.TryGetValue(skill.defName, out points) ? points : 0;
     }
 
     /// <summary>
@@ -222,12 +222,12 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public bool HasPerk(Pawn pawn, PerkDef perk)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return false;
         }
 
-        return value.acquiredPerks.Contains(perk.defName);
+        return data.acquiredPerks.Contains(perk.defName);
     }
 
     private static readonly List<string> _empty = new List<string>();
@@ -238,12 +238,12 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public List<string> GetAcquiredPerkNames(Pawn pawn)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return _empty;
         }
 
-        return value.acquiredPerks;
+        return data.acquiredPerks;
     }
 
     /// <summary>
@@ -253,42 +253,42 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public float GetCollapseDamageReduction(Pawn pawn)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return 0f;
         }
 
-        float num = 0f;
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        float total = 0f;
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail != null)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk != null)
             {
-                num += namedSilentFail.collapseDamageReduction;
+                total += perk.collapseDamageReduction;
             }
         }
 
-        return num;
+        return total;
     }
 
     public int GetConstructionHPBonus(Pawn pawn)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return 0;
         }
 
-        int num = 0;
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        int total = 0;
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail != null)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk != null)
             {
-                num += namedSilentFail.constructionHPBonus;
+                total += perk.constructionHPBonus;
             }
         }
 
-        return num;
+        return total;
     }
 
     /// <summary>
@@ -297,22 +297,22 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public int GetSpentPerkPoints(Pawn pawn, SkillDef skill)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return 0;
         }
 
-        int num = 0;
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        int total = 0;
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail != null && namedSilentFail.skill == skill)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk != null && perk.skill == skill)
             {
-                num += namedSilentFail.cost;
+                total += perk.cost;
             }
         }
 
-        return num;
+        return total;
     }
 
     /// <summary>
@@ -324,41 +324,41 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public void ResetSkillPerks(Pawn pawn, SkillDef skill)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return;
         }
 
         string defName = skill.defName;
-        List<string> list = new List<string>();
-        int num = 0;
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        List<string> toRemove = new List<string>();
+        int refund = 0;
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail == null || namedSilentFail.skill != skill)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk == null || perk.skill != skill)
             {
                 continue;
             }
 
-            list.Add(value.acquiredPerks[i]);
-            num += namedSilentFail.cost;
-            for (int j = 0; j < namedSilentFail.hediffsToApply.Count; j++)
+            toRemove.Add(data.acquiredPerks[i]);
+            refund += perk.cost;
+            for (int j = 0; j < perk.hediffsToApply.Count; j++)
             {
-                Hediff firstHediffOfDef = pawn.health.hediffSet.GetFirstHediffOfDef(namedSilentFail.hediffsToApply[j]);
-                if (firstHediffOfDef != null)
+                Hediff hediff = pawn.health.hediffSet.GetFirstHediffOfDef(perk.hediffsToApply[j]);
+                if (hediff != null)
                 {
-                    pawn.health.RemoveHediff(firstHediffOfDef);
+                    pawn.health.RemoveHediff(hediff);
                 }
             }
         }
 
-        for (int k = 0; k < list.Count; k++)
+        for (int k = 0; k < toRemove.Count; k++)
         {
-            value.acquiredPerks.Remove(list[k]);
+            data.acquiredPerks.Remove(toRemove[k]);
         }
 
-        value.perkPoints.TryGetValue(defName, out var value2);
-        value.perkPoints[defName] = value2 + num;
+        data.perkPoints.TryGetValue(defName, out var points);
+        data.perkPoints[defName] = points + refund;
         Messages.Message("PM_ResetDone".Translate(pawn.LabelShortCap, skill.LabelCap), pawn, MessageTypeDefOf.PositiveEvent);
     }
     /// <summary>
@@ -370,7 +370,7 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public void RecalculateSkillPerkPoints(Pawn pawn, SkillDef skill)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return;
         }
@@ -378,44 +378,44 @@ public class GameComponent_PerkSystem : GameComponent
         string defName = skill.defName;
 
         // 取得済み特技をリストから除去（ポイント返却なし）
-        List<string> list = new List<string>();
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        List<string> toRemove = new List<string>();
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail == null || namedSilentFail.skill != skill)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk == null || perk.skill != skill)
             {
                 continue;
             }
 
-            list.Add(value.acquiredPerks[i]);
-            for (int j = 0; j < namedSilentFail.hediffsToApply.Count; j++)
+            toRemove.Add(data.acquiredPerks[i]);
+            for (int j = 0; j < perk.hediffsToApply.Count; j++)
             {
-                Hediff firstHediffOfDef = pawn.health.hediffSet.GetFirstHediffOfDef(namedSilentFail.hediffsToApply[j]);
-                if (firstHediffOfDef != null)
+                Hediff hediff = pawn.health.hediffSet.GetFirstHediffOfDef(perk.hediffsToApply[j]);
+                if (hediff != null)
                 {
-                    pawn.health.RemoveHediff(firstHediffOfDef);
+                    pawn.health.RemoveHediff(hediff);
                 }
             }
         }
-        for (int k = 0; k < list.Count; k++)
+        for (int k = 0; k < toRemove.Count; k++)
         {
-            value.acquiredPerks.Remove(list[k]);
+            data.acquiredPerks.Remove(toRemove[k]);
         }
 
         // 現在レベルと情熱から事実上の値を再計算
         SkillRecord skillRecord = pawn.skills?.GetSkill(skill);
-        int newTotal = skillRecord?.Level ?? 0;
+        int level = skillRecord?.Level ?? 0;
 
-        PerkPointTableDef perkPointTableDef = FindTable(skill);
-        int levelReward = (perkPointTableDef != null) ? perkPointTableDef.GetTotalPointsUpToLevel(newTotal) : 0;
+        PerkPointTableDef table = FindTable(skill);
+        int levelReward = (table != null) ? table.GetTotalPointsUpToLevel(level) : 0;
 
         int passionBonus = GetPassionBonus(skillRecord?.passion ?? Passion.None);
-        value.perkPoints[defName] = levelReward + passionBonus;
+        data.perkPoints[defName] = levelReward + passionBonus;
 
         // A level of 0, or a missing skill record, leaves the stored highest level as it was.
-        if (newTotal > 0)
+        if (level > 0)
         {
-            value.maxReachedLevels[defName] = newTotal;
+            data.maxReachedLevels[defName] = level;
         }
 
         Log.Message($"[PawnMastery] Recalculated {pawn.LabelShortCap} / {skill.LabelCap}: " +
@@ -428,62 +428,62 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public float GetConstructionQualityCenterBonus(Pawn pawn, SkillDef skill)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return 0f;
         }
 
-        float num = 0f;
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        float total = 0f;
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail != null && namedSilentFail.skill == skill)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk != null && perk.skill == skill)
             {
-                num += namedSilentFail.constructionQualityCenterBonus;
+                total += perk.constructionQualityCenterBonus;
             }
         }
 
-        return num;
+        return total;
     }
 
     public int GetConstructionQualityUpgrade(Pawn pawn, SkillDef skill)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return 0;
         }
 
-        int num = 0;
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        int total = 0;
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail != null && namedSilentFail.skill == skill)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk != null && perk.skill == skill)
             {
-                num += namedSilentFail.constructionQualityUpgrade;
+                total += perk.constructionQualityUpgrade;
             }
         }
 
-        return num;
+        return total;
     }
 
     public float GetMaterialReturnFraction(Pawn pawn)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return 0f;
         }
 
-        float num = 0f;
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        float total = 0f;
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail != null)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk != null)
             {
-                num += namedSilentFail.materialReturnFraction;
+                total += perk.materialReturnFraction;
             }
         }
 
-        return num;
+        return total;
     }
 
     /// <summary>
@@ -492,28 +492,28 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public float GetStatOffset(Pawn pawn, StatDef stat)
     {
-        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var value))
+        if (!_lookup.TryGetValue(pawn.thingIDNumber, out var data))
         {
             return 0f;
         }
 
-        float num = 0f;
-        for (int i = 0; i < value.acquiredPerks.Count; i++)
+        float total = 0f;
+        for (int i = 0; i < data.acquiredPerks.Count; i++)
         {
-            PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(value.acquiredPerks[i]);
-            if (namedSilentFail != null)
+            PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(data.acquiredPerks[i]);
+            if (perk != null)
             {
-                for (int j = 0; j < namedSilentFail.statOffsets.Count; j++)
+                for (int j = 0; j < perk.statOffsets.Count; j++)
                 {
-                    if (namedSilentFail.statOffsets[j].stat == stat)
+                    if (perk.statOffsets[j].stat == stat)
                     {
-                        num += namedSilentFail.statOffsets[j].value;
+                        total += perk.statOffsets[j].value;
                     }
                 }
             }
         }
 
-        return num;
+        return total;
     }
 
     /// <summary>
@@ -524,20 +524,20 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     public bool AcquirePerk(Pawn pawn, PerkDef perk)
     {
-        PawnPerkData orCreate = GetOrCreate(pawn.thingIDNumber);
+        PawnPerkData data = GetOrCreate(pawn.thingIDNumber);
         string defName = perk.skill.defName;
-        if (!orCreate.perkPoints.TryGetValue(defName, out var value) || value < perk.cost)
+        if (!data.perkPoints.TryGetValue(defName, out var points) || points < perk.cost)
         {
             return false;
         }
 
-        if (orCreate.acquiredPerks.Contains(perk.defName))
+        if (data.acquiredPerks.Contains(perk.defName))
         {
             return false;
         }
 
-        orCreate.perkPoints[defName] = value - perk.cost;
-        orCreate.acquiredPerks.Add(perk.defName);
+        data.perkPoints[defName] = points - perk.cost;
+        data.acquiredPerks.Add(perk.defName);
         for (int i = 0; i < perk.hediffsToApply.Count; i++)
         {
             HediffDef hediffDef = perk.hediffsToApply[i];
@@ -566,9 +566,9 @@ public class GameComponent_PerkSystem : GameComponent
 
         foreach (Map map in Find.Maps)
         {
-            foreach (Pawn freeColonist in map.mapPawns.FreeColonists)
+            foreach (Pawn colonist in map.mapPawns.FreeColonists)
             {
-                EnsureInitialized(freeColonist);
+                EnsureInitialized(colonist);
             }
         }
 
@@ -586,26 +586,26 @@ public class GameComponent_PerkSystem : GameComponent
             }
         }
 
-        foreach (Map map2 in Find.Maps)
+        foreach (Map map in Find.Maps)
         {
-            foreach (Pawn freeColonist2 in map2.mapPawns.FreeColonists)
+            foreach (Pawn colonist in map.mapPawns.FreeColonists)
             {
-                if (_lookup.TryGetValue(freeColonist2.thingIDNumber, out var value))
+                if (_lookup.TryGetValue(colonist.thingIDNumber, out var data))
                 {
-                    ApplyPassionBonusIfNeeded(freeColonist2, value);
+                    ApplyPassionBonusIfNeeded(colonist, data);
                 }
             }
         }
 
         if (Find.WorldObjects?.Caravans != null)
         {
-            foreach (Caravan caravan2 in Find.WorldObjects.Caravans)
+            foreach (Caravan caravan in Find.WorldObjects.Caravans)
             {
-                foreach (Pawn pawn2 in caravan2.PawnsListForReading)
+                foreach (Pawn pawn in caravan.PawnsListForReading)
                 {
-                    if (pawn2.IsColonist && _lookup.TryGetValue(pawn2.thingIDNumber, out var value2))
+                    if (pawn.IsColonist && _lookup.TryGetValue(pawn.thingIDNumber, out var data))
                     {
-                        ApplyPassionBonusIfNeeded(pawn2, value2);
+                        ApplyPassionBonusIfNeeded(pawn, data);
                     }
                 }
             }
@@ -620,7 +620,7 @@ public class GameComponent_PerkSystem : GameComponent
     private static void InjectITab()
     {
         Type type = typeof(ITab_Perks);
-        int num = 0;
+        int count = 0;
         IEnumerable<ThingDef> allDefs = DefDatabase<ThingDef>.AllDefs;
         foreach (ThingDef item in allDefs)
         {
@@ -650,12 +650,12 @@ public class GameComponent_PerkSystem : GameComponent
                 item.inspectorTabsResolved.Add(InspectTabManager.GetSharedInstance(type));
             }
 
-            num++;
+            count++;
         }
 
-        if (num > 0)
+        if (count > 0)
         {
-            Log.Message($"[PawnMastery] Injected ITab_Perks into {num} humanlike ThingDefs.");
+            Log.Message($"[PawnMastery] Injected ITab_Perks into {count} humanlike ThingDefs.");
         }
     }
 
@@ -666,7 +666,7 @@ public class GameComponent_PerkSystem : GameComponent
     private static void InjectBuilderPerkHP()
     {
         CompProperties_BuilderPerkHP compProperties = new CompProperties_BuilderPerkHP();
-        int num = 0;
+        int count = 0;
         IEnumerable<ThingDef> allDefs = DefDatabase<ThingDef>.AllDefs;
         foreach (ThingDef item in allDefs)
         {
@@ -686,12 +686,12 @@ public class GameComponent_PerkSystem : GameComponent
             }
 
             item.comps.Add(compProperties);
-            num++;
+            count++;
         }
 
-        if (num > 0)
+        if (count > 0)
         {
-            Log.Message($"[PawnMastery] Injected Comp_BuilderPerkHP into {num} building ThingDefs.");
+            Log.Message($"[PawnMastery] Injected Comp_BuilderPerkHP into {count} building ThingDefs.");
         }
     }
 
@@ -702,35 +702,35 @@ public class GameComponent_PerkSystem : GameComponent
     /// </summary>
     private static void InjectStatParts()
     {
-        HashSet<StatDef> hashSet = new HashSet<StatDef>();
+        HashSet<StatDef> handled = new HashSet<StatDef>();
         IEnumerable<PerkDef> allDefs = DefDatabase<PerkDef>.AllDefs;
         foreach (PerkDef item in allDefs)
         {
             for (int i = 0; i < item.statOffsets.Count; i++)
             {
                 StatDef stat = item.statOffsets[i].stat;
-                if (stat == null || hashSet.Contains(stat))
+                if (stat == null || handled.Contains(stat))
                 {
                     continue;
                 }
 
-                hashSet.Add(stat);
+                handled.Add(stat);
                 if (stat.parts == null)
                 {
                     stat.parts = new List<StatPart>();
                 }
 
-                bool flag = false;
+                bool hasPart = false;
                 for (int j = 0; j < stat.parts.Count; j++)
                 {
                     if (stat.parts[j] is StatPart_PerkBonus)
                     {
-                        flag = true;
+                        hasPart = true;
                         break;
                     }
                 }
 
-                if (!flag)
+                if (!hasPart)
                 {
                     stat.parts.Add(new StatPart_PerkBonus(stat));
                 }
