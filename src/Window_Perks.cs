@@ -15,8 +15,6 @@ using Verse;
 
 namespace PawnMastery
 {
-    // Change: Introduced Window_Perks, a dedicated UI window for browsing and acquiring Perks by skill.
-    // Purpose: Separates the perk-tree UI from the gameplay system so each class has one clear responsibility.
     /// <summary>
     /// Displays the Perk tree for a specific colonist, organised by skill tab.
     /// Left panel shows the selected perk's details and the acquire/lock button.
@@ -71,12 +69,15 @@ namespace PawnMastery
         private const float CellH = 80f;
         private const float BtnH = 38f;
         /// <summary>
-        /// TreePadX and TreePadY offset the tree from its panel edge; the code also uses TreePadX
-        /// as the height of one bonus or hediff line and TreePadY as the width kept free for a
-        /// vertical scrollbar.
+        /// TreePadX and TreePadY offset the tree from its panel edge.
         /// </summary>
         private const float TreePadX = 20f;
         private const float TreePadY = 16f;
+        /// <summary>
+        /// Height of one line of text, and the width kept free for a vertical scrollbar.
+        /// </summary>
+        private const float LineH = 20f;
+        private const float ScrollBarW = 16f;
         private const float ResetBtnW = 110f;
         private const float RecalcBtnW = 80f;
         private const float ResetBtnH = 28f;
@@ -84,7 +85,7 @@ namespace PawnMastery
         /// Scroll offset of the detail text; set back to zero whenever a different perk or tab is
         /// selected.
         /// </summary>
-        private UnityEngine.Vector2 _detailScrollPos;
+        private Vector2 _detailScrollPos;
 
         // ------------------------------------------------------------------
         // Colours
@@ -186,9 +187,9 @@ namespace PawnMastery
                 // silver.
                 int cost = spent * SilverPerPoint;
 
-                // rx is used as the buttons' y offset; rw walks leftward from the right edge, and
+                // btnY is the buttons' y offset; rw walks leftward from the right edge, and
                 // each button takes its slot in turn.
-                float rx = 4f;
+                float btnY = 4f;
                 float rw = inRect.width - 30f;
                 Rect resetRect;
                 bool canReset;
@@ -200,7 +201,7 @@ namespace PawnMastery
                     // With a width of 1000, rw goes 970 → 890 (recalc at x 890) → 884; without dev
                     // mode it stays 970.
                     rw -= RecalcBtnW;
-                    Rect recalcRect = new Rect(rw, rx, RecalcBtnW, ResetBtnH);
+                    Rect recalcRect = new Rect(rw, btnY, RecalcBtnW, ResetBtnH);
                     if (Widgets.ButtonText(recalcRect, "PM_RecalcPerks".Translate()))
                     {
                         comp?.RecalculateSkillPerkPoints(_pawn, _selectedSkill);
@@ -213,7 +214,7 @@ namespace PawnMastery
                 // Reset button sits left of the recalc button or of the right edge, e.g. 884 − 110
                 // = 774 in dev mode.
                 rw -= ResetBtnW;
-                resetRect = new Rect(rw, rx, ResetBtnW, ResetBtnH);
+                resetRect = new Rect(rw, btnY, ResetBtnW, ResetBtnH);
                 // Reset needs at least one spent point and enough silver in storage; otherwise the
                 // button is tinted grey.
                 canReset = spent > 0 && cost <= CountAvailableSilver();
@@ -310,8 +311,6 @@ namespace PawnMastery
             // scrolls.
             float bottomBtnTotalH = 54f;
 
-            // Change: Give the acquire action a larger footprint.
-            // Purpose: Make it easier to click the primary perk command in the detail panel.
             DrawAcquireButton(new Rect(padding, rect.height - bottomBtnTotalH + 8f,
                                        w, BtnH), acquired, prereqsMet, canAfford, comp);
 
@@ -334,7 +333,7 @@ namespace PawnMastery
             bool needsVScroll = contentH > scrollViewportH;
             // When content overflows, the inner width shrinks by 16 to leave space for the
             // vertical scrollbar.
-            float innerViewW = needsVScroll ? innerContentW - TreePadY : innerContentW;
+            float innerViewW = needsVScroll ? innerContentW - ScrollBarW : innerContentW;
 
             // Inner rect is at least as tall as the viewport, so short content does not leave a
             // smaller scroll area.
@@ -381,9 +380,9 @@ namespace PawnMastery
                     GUI.color = ColStatValue;
                     // Each hediff line has a fixed height of 20, which the height calculation
                     // counts the same way.
-                    Widgets.Label(new Rect(padding, cy, w, TreePadX), "  " + hediff.LabelCap);
+                    Widgets.Label(new Rect(padding, cy, w, LineH), "  " + hediff.LabelCap);
                     GUI.color = Color.white;
-                    cy += TreePadX;
+                    cy += LineH;
                 }
 
                 cy += 6f;
@@ -414,7 +413,7 @@ namespace PawnMastery
             if (!acquired)
             {
                 GUI.color = (prereqsMet && canAfford) ? Color.white : new Color(0.55f, 0.55f, 0.55f);
-                Widgets.Label(new Rect(padding, cy, w, 20),
+                Widgets.Label(new Rect(padding, cy, w, LineH),
                               "PM_Cost".Translate(_selectedPerk.cost));
                 GUI.color = Color.white;
                 cy += 24f;
@@ -470,7 +469,7 @@ namespace PawnMastery
             }
 
             if (_selectedPerk.hediffsToApply.Count > 0)
-                h += 22f + _selectedPerk.hediffsToApply.Count * TreePadX + 6f;
+                h += 22f + _selectedPerk.hediffsToApply.Count * LineH + 6f;
 
             if (_selectedPerk.weaponBonuses.Count > 0)
             {
@@ -478,10 +477,10 @@ namespace PawnMastery
                 foreach (WeaponBonusEntry bonus in _selectedPerk.weaponBonuses)
                 {
                     // Counts one line per non-zero offset, in step with the checks that draw them.
-                    if (bonus.meleeDamageOffset != 0f) h += TreePadX;
-                    if (bonus.meleeArmorPenetrationOffset != 0f) h += TreePadX;
-                    if (bonus.rangedDamageOffset != 0f) h += TreePadX;
-                    if (bonus.rangedArmorPenetrationOffset != 0f) h += TreePadX;
+                    if (bonus.meleeDamageOffset != 0f) h += LineH;
+                    if (bonus.meleeArmorPenetrationOffset != 0f) h += LineH;
+                    if (bonus.rangedDamageOffset != 0f) h += LineH;
+                    if (bonus.rangedArmorPenetrationOffset != 0f) h += LineH;
                 }
 
                 h += 6f;
@@ -548,15 +547,15 @@ namespace PawnMastery
             string line = "  " + label + ": " +
                           (value >= 0f ? "+" : "") + value.ToString("0.##") + suffix;
             GUI.color = ColStatValue;
-            Widgets.Label(new Rect(padding, y, contentW, TreePadX), line);
+            Widgets.Label(new Rect(padding, y, contentW, LineH), line);
             GUI.color = Color.white;
-            return y + TreePadX;
+            return y + LineH;
         }
 
         private static void DrawSectionHeader(ref float y, float padding, float w, string label)
         {
             GUI.color = new Color(0.7f, 0.65f, 0.5f);
-            Widgets.Label(new Rect(padding, y, w, 20), label);
+            Widgets.Label(new Rect(padding, y, w, LineH), label);
             GUI.color = Color.white;
             // Moves y 22 for a 20-high label, leaving a 2-unit gap before the first entry.
             y += 22f;
@@ -601,10 +600,10 @@ namespace PawnMastery
             float maxRow = rowMap.Values.Max();
             // Width fits the rightmost node plus 40 spare, e.g. a largest uiX of 4 gives 4 × 190 +
             // 140 + 40 = 940, and is never narrower than the panel minus the scrollbar allowance.
-            float contentW = Mathf.Max(perks.Max(p => p.uiX) * CellW + NodeW + 40f, local.width - TreePadY);
+            float contentW = Mathf.Max(perks.Max(p => p.uiX) * CellW + NodeW + 40f, local.width - ScrollBarW);
             // Height likewise fits the lowest row, e.g. row 3 gives 3 × 80 + 50 + 32 = 322, or the
             // panel height minus 16 if that is larger.
-            float contentH = Mathf.Max(maxRow * CellH + NodeH + 32f, local.height - TreePadY);
+            float contentH = Mathf.Max(maxRow * CellH + NodeH + 32f, local.height - ScrollBarW);
             Rect innerContent = new Rect(0f, 0f, contentW, contentH);
 
             Widgets.BeginScrollView(local, ref _treeScrollPos, innerContent);
