@@ -112,9 +112,9 @@ namespace PawnMastery
 
             __state = new FrameState
             {
-                pos      = ((Thing)__instance).Position,
-                map      = ((Thing)__instance).Map,
-                builtDef = ((Thing)__instance).def.entityDefToBuild as ThingDef,
+                pos      = __instance.Position,
+                map      = __instance.Map,
+                builtDef = __instance.def.entityDefToBuild as ThingDef,
                 materials = mats
             };
         }
@@ -142,7 +142,7 @@ namespace PawnMastery
 
                 if (built != null)
                 {
-                    var hpComp = ThingCompUtility.TryGetComp<Comp_BuilderPerkHP>(built);
+                    var hpComp = built.TryGetComp<Comp_BuilderPerkHP>();
                     if (hpComp != null)
                     {
                         // The bonus is set before HitPoints, so the patched MaxHitPoints getter
@@ -188,7 +188,7 @@ namespace PawnMastery
         {
             // Only ThingWithComps can hold the comp, so plain things keep the base value.
             var tc = __instance as ThingWithComps;
-            var comp = tc != null ? ThingCompUtility.TryGetComp<Comp_BuilderPerkHP>(tc) : null;
+            var comp = tc != null ? tc.TryGetComp<Comp_BuilderPerkHP>() : null;
             if (comp != null && comp.bonusMaxHP > 0)
                 __result += comp.bonusMaxHP;
         }
