@@ -30,10 +30,10 @@ public class PawnMasteryMod : Mod
     private static void RegisterTypesInGenTypes(Assembly asm)
     {
         FieldInfo fieldInfo = null;
-        string[] array = new string[3] { "typesByName", "allTypesByName", "cachedTypesByName" };
-        foreach (string text in array)
+        string[] fieldNames = { "typesByName", "allTypesByName", "cachedTypesByName" };
+        foreach (string fieldName in fieldNames)
         {
-            fieldInfo = typeof(GenTypes).GetField(text, BindingFlags.Static | BindingFlags.NonPublic);
+            fieldInfo = typeof(GenTypes).GetField(fieldName, BindingFlags.Static | BindingFlags.NonPublic);
             if (fieldInfo != null)
             {
                 break;
@@ -57,7 +57,7 @@ public class PawnMasteryMod : Mod
             return;
         }
 
-        int num = 0;
+        int count = 0;
         Type[] types = asm.GetTypes();
         foreach (Type type in types)
         {
@@ -67,7 +67,7 @@ public class PawnMasteryMod : Mod
             if (!dictionary.ContainsKey(type.Name))
             {
                 dictionary.Add(type.Name, type);
-                num++;
+                count++;
             }
 
             if (!dictionary.ContainsKey(type.FullName))
@@ -76,6 +76,6 @@ public class PawnMasteryMod : Mod
             }
         }
 
-        Log.Message($"[PawnMastery] Injected {num} types into GenTypes lookup.");
+        Log.Message($"[PawnMastery] Injected {count} types into GenTypes lookup.");
     }
 }

@@ -50,18 +50,18 @@ public class WeaponBonusEntry
             // whose second has B passes.
             foreach (ToolCapacityDef requiredDamageCapacity in requiredDamageCapacities)
             {
-                bool flag = false;
+                bool found = false;
                 for (int i = 0; i < tools.Count; i++)
                 {
                     List<ToolCapacityDef> capacities = tools[i].capacities;
                     if (capacities != null && capacities.Contains(requiredDamageCapacity))
                     {
-                        flag = true;
+                        found = true;
                         break;
                     }
                 }
 
-                if (!flag)
+                if (!found)
                 {
                     return false;
                 }
