@@ -621,8 +621,7 @@ public class GameComponent_PerkSystem : GameComponent
     {
         Type type = typeof(ITab_Perks);
         int count = 0;
-        IEnumerable<ThingDef> allDefs = DefDatabase<ThingDef>.AllDefs;
-        foreach (ThingDef item in allDefs)
+        foreach (ThingDef item in DefDatabase<ThingDef>.AllDefs)
         {
             if (item.race == null || !item.race.Humanlike)
             {
@@ -667,8 +666,7 @@ public class GameComponent_PerkSystem : GameComponent
     {
         CompProperties_BuilderPerkHP compProperties = new CompProperties_BuilderPerkHP();
         int count = 0;
-        IEnumerable<ThingDef> allDefs = DefDatabase<ThingDef>.AllDefs;
-        foreach (ThingDef item in allDefs)
+        foreach (ThingDef item in DefDatabase<ThingDef>.AllDefs)
         {
             if (item.category != ThingCategory.Building)
             {
@@ -703,8 +701,7 @@ public class GameComponent_PerkSystem : GameComponent
     private static void InjectStatParts()
     {
         HashSet<StatDef> handled = new HashSet<StatDef>();
-        IEnumerable<PerkDef> allDefs = DefDatabase<PerkDef>.AllDefs;
-        foreach (PerkDef item in allDefs)
+        foreach (PerkDef item in DefDatabase<PerkDef>.AllDefs)
         {
             for (int i = 0; i < item.statOffsets.Count; i++)
             {

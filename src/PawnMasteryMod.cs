@@ -58,8 +58,7 @@ public class PawnMasteryMod : Mod
         }
 
         int count = 0;
-        Type[] types = asm.GetTypes();
-        foreach (Type type in types)
+        foreach (Type type in asm.GetTypes())
         {
             // Each type is added under both its short name and its full name. Existing keys are
             // kept, so a name already mapped to another type is not replaced. The count covers
