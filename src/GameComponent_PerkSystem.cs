@@ -213,8 +213,7 @@ public class GameComponent_PerkSystem : GameComponent
             return 0;
         }
 
-        int points;
-        return data.perkPoints.TryGetValue(skill.defName, out points) ? points : 0;
+        return data.perkPoints.TryGetValue(skill.defName, out int points) ? points : 0;
     }
 
     /// <summary>

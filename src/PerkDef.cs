@@ -62,10 +62,10 @@ public class PerkDef : Def
         {
             for (int i = 0; i < prerequisites.Count; i++)
             {
-                PerkDef namedSilentFail = DefDatabase<PerkDef>.GetNamedSilentFail(prerequisites[i]);
-                if (namedSilentFail != null)
+                PerkDef perk = DefDatabase<PerkDef>.GetNamedSilentFail(prerequisites[i]);
+                if (perk != null)
                 {
-                    yield return namedSilentFail;
+                    yield return perk;
                 }
             }
         }

@@ -37,15 +37,15 @@ public class PerkPointTableDef : Def
 
     public int GetTotalPointsUpToLevel(int maxLevel)
     {
-        int num = 0;
+        int total = 0;
         for (int i = 0; i < rewards.Count; i++)
         {
             if (rewards[i].level <= maxLevel)
             {
-                num += rewards[i].points;
+                total += rewards[i].points;
             }
         }
 
-        return num;
+        return total;
     }
 }
